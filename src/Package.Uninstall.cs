@@ -155,7 +155,7 @@ internal static class EntryPoint {
                 MessageBox.Show("アンインストールしました。\n持ち物データはユーザーフォルダーに保持されています。", "売上ノート");
                 return 0;
             }
-            string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             Package.CheckPackage(folder);
             Package.CheckClosed(folder);
             if (MessageBox.Show("売上ノートを削除しますか？\n先にアプリを終了してください。持ち物データは保持されます。", "アンインストール", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
