@@ -24,6 +24,9 @@ public class UninstallTests : IDisposable {
         ProcessStartInfo info = new ProcessStartInfo(file, arguments);
         info.UseShellExecute = false;
         info.RedirectStandardOutput = info.RedirectStandardError = redirect;
+        // Mono writes the console in the locale's encoding; the messages are Japanese.
+        info.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
+        if (redirect) info.StandardErrorEncoding = System.Text.Encoding.UTF8;
         if (home != null) {
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["TMPDIR"] = Path.Combine(home, "tmp");
