@@ -103,8 +103,9 @@ public class UninstallTests : IDisposable {
         Assert.Throws<IOException>(() => Package.CheckRepairTarget(other));
     }
 
-    // Lays out the default per-user install under a fresh HOME and starts its Uninstall.exe.
-    Process StartInstalled(out string folder, out string desktop, out string key) {
+    // Lays out the default per-user install under a fresh HOME, starts its Uninstall.exe and answers
+    // its question with the button.
+    void RunInstalled(string button, out string folder, out string desktop, out string key) {
         string home = Folder("home", null);
         Folder("home/tmp", null);
         folder = Folder("home/.local/share/Programs/SellPlan", Package.Marker);
@@ -114,17 +115,17 @@ public class UninstallTests : IDisposable {
         // Mono keeps the registry of HOME as folders, one for each key.
         key = Folder("home/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/sellplan", null);
         File.WriteAllText(Path.Combine(key, "values.xml"), "<values></values>");
-        return Start("mono", "\"" + Path.Combine(folder, "Uninstall.exe") + "\"", false, home);
+        using (Process process = Start("mono", "\"" + Path.Combine(folder, "Uninstall.exe") + "\"", false, home)) {
+            Press(button);
+            Finish(process);
+            Assert.Equal(0, process.ExitCode);
+        }
     }
 
     [Fact]
     public void YesRemovesTheInstallThroughTheTempCopy() {
         string folder, desktop, key;
-        using (Process process = StartInstalled(out folder, out desktop, out key)) {
-            Press("Yes");
-            Finish(process);
-            Assert.Equal(0, process.ExitCode);
-        }
+        RunInstalled("Yes", out folder, out desktop, out key);
         Assert.True(Gone(folder, 30), "folder kept");
         Assert.True(Gone(desktop, 5), "desktop shortcut kept");
         Assert.True(Gone(key, 5), "registry key kept");
@@ -134,11 +135,7 @@ public class UninstallTests : IDisposable {
     [Fact]
     public void NoKeepsTheInstall() {
         string folder, desktop, key;
-        using (Process process = StartInstalled(out folder, out desktop, out key)) {
-            Press("No");
-            Finish(process);
-            Assert.Equal(0, process.ExitCode);
-        }
+        RunInstalled("No", out folder, out desktop, out key);
         Assert.True(File.Exists(Path.Combine(folder, "package.id")) && File.Exists(desktop) && Directory.Exists(key));
     }
 }
